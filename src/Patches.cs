@@ -9,7 +9,7 @@ namespace HtfExpanded
     /// The Harmony patches that join the plug-in to the game. Each one hands over to a
     /// handler elsewhere in src/ and catches its own failures, so nothing reaches the game.
     /// </summary>
-    public static class Patches
+    public static class GamePatches
     {
         private static bool _booted;
 
@@ -64,8 +64,8 @@ namespace HtfExpanded
                 MethodInfo target = AccessTools.Method(t, method);
                 if (target == null) { Log.Warn("patch skipped: " + t.Name + "." + method + " was not found on this build of the game"); return false; }
                 h.Patch(target,
-                    pre == null ? null : new HarmonyMethod(AccessTools.Method(typeof(Patches), pre)),
-                    post == null ? null : new HarmonyMethod(AccessTools.Method(typeof(Patches), post)));
+                    pre == null ? null : new HarmonyMethod(AccessTools.Method(typeof(GamePatches), pre)),
+                    post == null ? null : new HarmonyMethod(AccessTools.Method(typeof(GamePatches), post)));
                 return true;
             }
             catch (Exception e) { Log.Warn("patch skipped: " + t.Name + "." + method + ": " + e.Message); return false; }
@@ -91,7 +91,7 @@ namespace HtfExpanded
                 if (!_booted) { _booted = true; Hooks.Bootstrap(); }
                 MenuButton.Ensure(__instance, true);
             }
-            catch (Exception e) { Log.Ex("Patches.MainMenu", e); }
+            catch (Exception e) { Log.Ex("GamePatches.MainMenu", e); }
         }
 
         // ---- chat and requests ---------------------------------------------
@@ -100,14 +100,14 @@ namespace HtfExpanded
         private static bool LocalChatPre(string text)
         {
             try { return !Commands.Handle(text); }
-            catch (Exception e) { Log.Ex("Patches.LocalChat", e); return true; }
+            catch (Exception e) { Log.Ex("GamePatches.LocalChat", e); return true; }
         }
 
         /// <summary>The mod's own payloads are hidden from the chat window.</summary>
         private static bool ReceiveChatPre(ulong senderId, string message)
         {
             try { return !Net.InterceptChat(senderId, message); }
-            catch (Exception e) { Log.Ex("Patches.ReceiveChat", e); return true; }
+            catch (Exception e) { Log.Ex("GamePatches.ReceiveChat", e); return true; }
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace HtfExpanded
         private static bool BuyBaitPre(Player player, byte code, int cost)
         {
             try { return !(Net.IsServer && Net.HandleServerRequest(player, code, cost)); }
-            catch (Exception e) { Log.Ex("Patches.BuyBait", e); return true; }
+            catch (Exception e) { Log.Ex("GamePatches.BuyBait", e); return true; }
         }
 
         // ---- the line --------------------------------------------------------
@@ -127,41 +127,44 @@ namespace HtfExpanded
         {
             __state = null;
             try { __state = ExtraHooks.BeforeFind(__instance); }
-            catch (Exception e) { Log.Ex("Patches.FindPre", e); }
+            catch (Exception e) { Log.Ex("GamePatches.FindPre", e); }
         }
 
         private static void FindPost(Bait __instance, Item __state)
         {
             try { ExtraHooks.AfterFind(__instance, __state); }
-            catch (Exception e) { Log.Ex("Patches.FindPost", e); }
+            catch (Exception e) { Log.Ex("GamePatches.FindPost", e); }
         }
 
         private static void AttachPost(Item __instance, FishingRod rod)
         {
             try { ExtraHooks.SpreadHook(__instance, rod); }
-            catch (Exception e) { Log.Ex("Patches.Attach", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Attach", e); }
         }
 
         /// <summary>Before a reset or a reel-in, so the extras are let go while the bait still holds them.</summary>
         private static void ReleasePre(FishingRod __instance)
         {
             try { ExtraHooks.ReleaseExtras(__instance); }
-            catch (Exception e) { Log.Ex("Patches.Release", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Release", e); }
         }
 
         private static void ForgetPre(Bait __instance)
         {
             try { ExtraHooks.Forget(__instance); }
-            catch (Exception e) { Log.Ex("Patches.Forget", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Forget", e); }
         }
 
         // ---- creatures -------------------------------------------------------
 
-        /// <summary>After the game's own weight roll, so the variant roll has the last word.</summary>
+        /// <summary>
+        /// After the game's own weight roll, so the variant roll has the last word. The game set
+        /// the health before it, so a live creature's health is set again from the final weight.
+        /// </summary>
         private static void SpawnServerPost(Creature __instance)
         {
-            try { Rolls.RollAtSpawn(__instance); }
-            catch (Exception e) { Log.Ex("Patches.SpawnServer", e); }
+            try { Rolls.RollAtSpawn(__instance); if (__instance._hp.Value > 0) __instance._hp.Value = __instance.MaxHp; }
+            catch (Exception e) { Log.Ex("GamePatches.SpawnServer", e); }
         }
 
         /// <summary>Runs on every machine: the looks that each one draws for itself.</summary>
@@ -174,7 +177,7 @@ namespace HtfExpanded
                 FishHealthBar.Attach(__instance);
                 Pickups.ApplyModel(__instance);
             }
-            catch (Exception e) { Log.Ex("Patches.SpawnClient", e); }
+            catch (Exception e) { Log.Ex("GamePatches.SpawnClient", e); }
         }
 
         /// <summary>
@@ -189,26 +192,26 @@ namespace HtfExpanded
                 Mutations.OnCaught(fish, catcher);
                 Pickups.OnCaught(fish, catcher);
             }
-            catch (Exception e) { Log.Ex("Patches.Catch", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Catch", e); }
         }
 
         /// <summary>Before the creature is gone, so its mutation can still be read.</summary>
         private static void EatPre(PlayerVitals __instance, Creature c)
         {
             try { Mutations.OnEaten(c, __instance.GetComponentInParent<Player>()); }
-            catch (Exception e) { Log.Ex("Patches.Eat", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Eat", e); }
         }
 
         private static void HealPost(Creature __instance, ref int __result)
         {
             try { Mutation m = Mutations.MutationOf(__instance); if (m != null) __result = Scale(__result, m.HealMulti); }
-            catch (Exception e) { Log.Ex("Patches.Heal", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Heal", e); }
         }
 
         private static void FullnessPost(Creature __instance, ref int __result)
         {
             try { Mutation m = Mutations.MutationOf(__instance); if (m != null) __result = Scale(__result, m.FullnessMulti); }
-            catch (Exception e) { Log.Ex("Patches.Fullness", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Fullness", e); }
         }
 
         /// <summary>
@@ -235,7 +238,7 @@ namespace HtfExpanded
                 if (Pickups.PickupOf(__instance) != null) { __result = Pickups.DecorateName(raw, __instance); return; }
                 __result = Mutations.DecorateName(Variants.DecorateName(raw, __instance), __instance);
             }
-            catch (Exception e) { Log.Ex("Patches.Name", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Name", e); }
         }
 
         /// <summary>
@@ -251,13 +254,13 @@ namespace HtfExpanded
                 w = Pickups.PickupOf(__instance) != null ? Pickups.AdjustWorth(w, __instance) : Mutations.AdjustWorth(w, __instance);
                 __result = Money.ClampWorth(w);
             }
-            catch (Exception e) { Log.Ex("Patches.Worth", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Worth", e); }
         }
 
         private static void MaxHpPost(Creature __instance, ref int __result)
         {
             try { __result = Mutations.ScaleMaxHp(Ascension.ScaleHp(__result), __instance); }
-            catch (Exception e) { Log.Ex("Patches.MaxHp", e); }
+            catch (Exception e) { Log.Ex("GamePatches.MaxHp", e); }
         }
 
         // ---- money, score, island, slots, weapons ------------------------------
@@ -266,19 +269,19 @@ namespace HtfExpanded
         private static void AddMoneyPre(ref int amount, Currency currency)
         {
             try { if (currency == Currency.Dollars) amount = Money.ClampCredit(amount); }
-            catch (Exception e) { Log.Ex("Patches.AddMoney", e); }
+            catch (Exception e) { Log.Ex("GamePatches.AddMoney", e); }
         }
 
         private static void KillScorePost(PlayerKillScore __instance)
         {
             try { KillScoreUI.Rescale(__instance); }
-            catch (Exception e) { Log.Ex("Patches.KillScore", e); }
+            catch (Exception e) { Log.Ex("GamePatches.KillScore", e); }
         }
 
         private static void IslandPost(Island __instance)
         {
             try { Shop.OnIslandStart(__instance); }
-            catch (Exception e) { Log.Ex("Patches.Island", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Island", e); }
         }
 
         /// <summary>
@@ -296,19 +299,19 @@ namespace HtfExpanded
                 int cap = __instance._items != null ? __instance._items.Count : 9;
                 __result = Mathf.Max(__result, Mathf.Min(cap, __result + extra));
             }
-            catch (Exception e) { Log.Ex("Patches.Slots", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Slots", e); }
         }
 
         private static void GunPost(Attachments __instance)
         {
             try { Upgrades.ExtendGun(__instance); }
-            catch (Exception e) { Log.Ex("Patches.Gun", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Gun", e); }
         }
 
         private static void MeleePost(Melee __instance)
         {
             try { Upgrades.ExtendMelee(__instance); }
-            catch (Exception e) { Log.Ex("Patches.Melee", e); }
+            catch (Exception e) { Log.Ex("GamePatches.Melee", e); }
         }
     }
 }

@@ -17,7 +17,7 @@ namespace HtfExpanded
             {
                 Log.Bind(m => Logger.LogInfo(m), m => Logger.LogWarning(m), m => Logger.LogError(m));
                 Cfg.EnsureLoaded();
-                Patches.Apply(new Harmony(ModInfo.Guid));
+                GamePatches.Apply(new Harmony(ModInfo.Guid));
                 Log.Info(ModInfo.Name + " " + ModInfo.Display + " loaded");
             }
             catch (Exception e) { Log.Ex("Plugin.Awake", e); }

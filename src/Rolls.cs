@@ -120,7 +120,7 @@ namespace HtfExpanded
                 else if (c.FixedWeight && !Cfg.VariantsForFixedWeightCreatures) skip = "a fixed-weight species";
                 if (skip != null)
                 {
-                    LogSpawn(c.name + " is " + skip + ", kept the game's weight " + before.ToString("0.000") + "x");
+                    LogSpawn(c.name + " is " + skip + ", weight kept at " + before.ToString("0.000") + "x");
                     return;
                 }
 
