@@ -487,7 +487,7 @@ namespace HtfExpanded
             go.SetActive(true);
             placed.Configure(col, drop, models);
 
-            string how = models != null
+            string how = shown != null
                 ? "wearing the '" + model + "' model"
                 : "looking like the " + source.name + " it was cloned from";
 

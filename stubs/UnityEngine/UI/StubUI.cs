@@ -27,8 +27,9 @@ namespace UnityEngine
         public static string Text { get { return string.Join("\n", Lines); } }
 
         /// <summary>Next frame, the IMGUI button (or toolbar entry) with this label returns true once.
-        /// A button of last frame with exactly this label wins, else the first whose label contains it.</summary>
-        public static void ClickButton(string labelContains) { StubUI.WantButton = labelContains; }
+        /// A button of last frame with exactly this label wins, else the first whose label contains it;
+        /// nth picks a later one of the same label.</summary>
+        public static void ClickButton(string labelContains, int nth = 1) { StubUI.WantButton = labelContains; StubUI.WantNth = nth; }
 
         /// <summary>Next frame, the IMGUI text field at this index in the frame, or the first right after a label
         /// containing this, returns the given text once.</summary>
@@ -36,11 +37,11 @@ namespace UnityEngine
 
         /// <summary>Clicks for one frame at the centre of the shown canvas text equal to (else containing)
         /// this, or of its parent Image when it has one. False when no such text is shown.</summary>
-        public static bool ClickUi(string textContains)
+        public static bool ClickUi(string textContains, int nth = 1)
         {
             var all = StubUI.Texts(true);
-            Graphic hit = all.FirstOrDefault(g => StubUI.TextOf(g).Trim() == textContains)
-                       ?? all.FirstOrDefault(g => StubUI.TextOf(g).Contains(textContains));
+            Graphic hit = all.Where(g => StubUI.TextOf(g).Trim() == textContains).Skip(nth - 1).FirstOrDefault()
+                       ?? all.Where(g => StubUI.TextOf(g).Contains(textContains)).Skip(nth - 1).FirstOrDefault();
             if (hit == null) return false;
             var t = hit.transform.parent;
             var img = t == null ? null : t.GetComponent<Image>();
@@ -85,6 +86,8 @@ namespace UnityEngine
         static List<string> _lines = new List<string>(), _buttons = new List<string>(), _lastButtons = new List<string>();
         internal static List<string> Shown = new List<string>();
         internal static string WantButton, WantField, WantText;
+        internal static int WantNth = 1;
+        static int _skip;
         static string _click, _field, _fieldText;
         static bool _clickContains;
         static int _fieldIndex;
@@ -102,7 +105,7 @@ namespace UnityEngine
                 _click = _lastButtons.FirstOrDefault(b => b == WantButton) ?? _lastButtons.FirstOrDefault(b => b.Contains(WantButton));
                 _clickContains = _click == null;
                 if (_click == null) _click = WantButton;
-                WantButton = null;
+                WantButton = null; _skip = WantNth - 1;
             }
             _field = WantField; _fieldText = WantText; WantField = null; _fieldIndex = 0;
             _uiTarget = StubInput.Clicking ? Handler(StubInput.MousePosition) : null;
@@ -154,6 +157,7 @@ namespace UnityEngine
             Record(label);
             _buttons.Add(label);
             if (_click == null || !(_clickContains ? label.Contains(_click) : label == _click)) return false;
+            if (_skip-- > 0) return false;
             _click = null;
             return true;
         }
