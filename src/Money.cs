@@ -68,7 +68,8 @@ namespace HtfExpanded
             {
                 Cfg.EnsureLoaded();
                 if (!Cfg.PreventMoneyOverflow) return amount;
-                // Only the size of the payout is compared against the room.
+                // Only the size of a payout is compared against the room; a charge (a negative
+                // amount) cannot run past the limit and passes as it is.
                 int gain = Mathf.Abs(amount);
                 int balance = Current;
                 if (balance < 0) { RepairIfWrapped(); balance = Current; }
@@ -78,7 +79,7 @@ namespace HtfExpanded
                 // Room is forced to at least 0, so a failed repair credits nothing instead of a
                 // negative amount.
                 if (room < 0) room = 0;
-                if (gain <= room) return amount;
+                if (gain <= room || amount < 0) return amount;
                 if (!_saturationLogged)
                 {
                     _saturationLogged = true;
