@@ -6,6 +6,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -71,7 +74,9 @@ namespace HtfExample
                 StubEngine.DataFolder = Path.GetFullPath(dataDir);
                 if (client) InstanceFinder.StartClient(); else InstanceFinder.StartServer();
                 string dll = Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "HtfExpanded.dll");
-                Plugin = new PluginContext().LoadFromAssemblyPath(dll);
+                // Each copy gets a module id of its own: Harmony finds patch methods again by module id,
+                // and two copies with the same one could be mixed up between Hosts in one process.
+                Plugin = new PluginContext().LoadFromStream(new MemoryStream(NewModuleId(File.ReadAllBytes(dll))));
                 Type main = Plugin.GetTypes().First(t => t.IsDefined(typeof(BepInPlugin), false));
                 new GameObject("BepInEx_Manager").AddComponent(main);
                 BuildGame();
@@ -79,6 +84,18 @@ namespace HtfExample
                 StubEngine.Steps(3);
                 Load(saveName);
             });
+        }
+
+        static byte[] NewModuleId(byte[] dll)
+        {
+            using (var pe = new PEReader(new MemoryStream(dll)))
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                int index = MetadataTokens.GetHeapOffset(md.GetModuleDefinition().Mvid);
+                int at = pe.PEHeaders.MetadataStartOffset + md.GetHeapMetadataOffset(HeapIndex.Guid) + (index - 1) * 16;
+                Guid.NewGuid().ToByteArray().CopyTo(dll, at);
+                return dll;
+            }
         }
 
         public void Dispose()
