@@ -135,6 +135,7 @@ namespace HtfExample
             // The game's item shader: mutation skins apply only where _Color_Offset is.
             _fishMat = new Material(new Shader("ItemSkin", "_Color", "_MainTex", "_Color_Offset", "_Metallic", "_Glossiness")) { name = "Fish" };
             _fishMat.SetFloat("_Color_Offset", 0f);
+            ScriptableObject.CreateInstance<TMP_FontAsset>().name = "Game Font";
 
             new GameObject("Main Camera").AddComponent<Camera>().transform.position = Centre + new Vector3(0f, 4f, -10f);
             Menu = BuildMenu();

@@ -33,7 +33,7 @@ namespace HtfExpanded
         {
             if (_font == null)
             {
-                var all = UnityEngine.Object.FindObjectsByType<TMP_FontAsset>(FindObjectsInactive.Include);
+                var all = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
                 if (all != null && all.Length > 0) _font = all[0];
             }
             return _font;

@@ -143,7 +143,21 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        internal static readonly List<ScriptableObject> loaded = new List<ScriptableObject>();
+        protected ScriptableObject() { loaded.Add(this); }
+
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every loaded object of the type: scene objects, inactive ones included, and assets such as fonts.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var res = new List<T>(Object.FindObjectsByType<T>(FindObjectsInactive.Include));
+            foreach (var a in ScriptableObject.loaded) if (a is T t && !a._destroyed) res.Add(t);
+            return res.ToArray();
+        }
     }
 }

@@ -57,7 +57,7 @@ namespace UnityEngine
         {
             foreach (var g in live.ToArray()) if (g.transform._parent == null) Guard(g.DestroyNow);
             foreach (var g in live.ToArray()) Guard(g.DestroyNow);
-            live.Clear(); pending.Clear(); Exceptions.Clear();
+            live.Clear(); pending.Clear(); Exceptions.Clear(); ScriptableObject.loaded.Clear();
             Time.s_time = Time.s_unscaledTime = 0; Time.s_delta = Time.s_unscaledDelta = 0; Time.timeScale = 1f;
             Frame = 0;
             StubUI.Reset();
