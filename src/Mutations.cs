@@ -364,7 +364,8 @@ namespace HtfExpanded
 
                 // Mutation Catalyst (pickup): if this catch didn't roll a mutation on its own but
                 // one is queued, assign one outright instead. Cleared the moment it's spent, here,
-                // so a queued forced mutation never also stacks on a fish that already mutated.
+                // so a queued forced mutation never also stacks on a fish that already mutated. A
+                // pickup cannot carry one, so the charge waits for the next real fish.
                 if (mut == null && ForceNextMutation && Pickups.PickupOf(newItem) == null)
                 {
                     // Cleared before ForcePick, so a null pick or an exception still spends the
@@ -411,6 +412,7 @@ namespace HtfExpanded
                 // Keys are 1-based positions in All, so reordering All moves which mutation each
                 // saved key tunes.
                 if (!values.TryGetValue("Mutation." + (i + 1) + ".Weight", out raw)) continue;
+                // WriteDefaults puts a note after the value, so the number ends at '#'.
                 if (float.TryParse(raw.Split('#')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out weight))
                     All[i].Weight = Mathf.Max(0f, weight);
             }
