@@ -8,16 +8,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            System.Version v;
-            this.Version = System.Version.TryParse(Version, out v) ? v : new Version(0, 0);
         }
     }
 

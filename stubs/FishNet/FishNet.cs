@@ -26,8 +26,6 @@ namespace FishNet.Connection
 {
     public class NetworkConnection
     {
-        public int ClientId;
-        public bool IsLocalClient;
     }
 }
 
@@ -36,14 +34,10 @@ namespace FishNet.Object
     public class NetworkBehaviour : MonoBehaviour
     {
         // Not copied by Instantiate: a copy starts unspawned, as in the real library.
-        [NonSerialized] internal bool _spawned, _server, _client;
-        [NonSerialized] internal NetworkConnection _owner;
+        [NonSerialized] internal bool _spawned, _server;
 
         public bool IsSpawned => _spawned;
         public bool IsServerInitialized => _server;
-        public bool IsClientInitialized => _client;
-        public NetworkConnection Owner => _owner;
-        public bool IsOwner => _owner != null && _owner.IsLocalClient;
 
         public virtual void OnStartNetwork() { }
         public virtual void OnStartServer() { }
@@ -58,7 +52,6 @@ namespace FishNet.Object.Synchronizing
     public class SyncVar<T>
     {
         public T Value { get; set; }
-        public SyncVar() { }
         public SyncVar(T initial) { Value = initial; }
     }
 }
@@ -75,25 +68,23 @@ namespace FishNet.Managing.Server
             {
                 if (nb._spawned) continue;
                 nb._spawned = true;
-                nb._owner = ownerConnection;
                 nb.OnStartNetwork();
                 if (InstanceFinder.IsServerStarted) { nb._server = true; nb.OnStartServer(); }
-                if (InstanceFinder.IsClientStarted) { nb._client = true; nb.OnStartClient(); }
+                if (InstanceFinder.IsClientStarted) { nb.OnStartClient(); }
             }
         }
 
         public void Despawn(GameObject go)
         {
-            foreach (NetworkBehaviour nb in go.GetComponentsInChildren<NetworkBehaviour>(true)) nb._spawned = nb._server = nb._client = false;
+            foreach (NetworkBehaviour nb in go.GetComponentsInChildren<NetworkBehaviour>(true)) nb._spawned = nb._server = false;
             UnityEngine.Object.Destroy(go);
         }
     }
 }
 
 // Namespaces the plug-in names in using directives; each needs a type to exist.
-namespace FishNet.Managing { public class NetworkManager { } }
 namespace FishNet.Managing.Object { public class ObjectManager { } }
-namespace FishNet.Serializing { public class Reader { } public class Writer { } }
-namespace FishNet.Transporting { public enum Channel { Reliable, Unreliable } }
+namespace FishNet.Serializing { public class Reader { } }
+namespace FishNet.Transporting { public enum Channel { Reliable } }
 namespace FishNet.Transporting.Multipass { public class Multipass { } }
 namespace FishNet.Transporting.Tugboat { public class Tugboat { } }

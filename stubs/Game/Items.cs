@@ -18,7 +18,6 @@ public class Item : NetworkBehaviour
     /// <summary>Set by LoadFromSave, so spawning keeps the saved values.</summary>
     protected bool _fromSave;
 
-    public Player Holder { get; private set; }
     public FishingRod AttachedRod { get; private set; }
     public Creature Creature => GetComponent<Creature>();
     public FishingRod FishingRod => GetComponent<FishingRod>();
@@ -31,7 +30,7 @@ public class Item : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetName() { return DisplayName; }
 
-    public void SetSyncedHolder(Player holder, bool held) { Holder = holder; }
+    public void SetSyncedHolder(Player holder, bool held) { }
 
     /// <summary>Null lets go of the line: the joint to the bait goes.</summary>
     public void SetAttachedRod(FishingRod rod)
@@ -201,23 +200,21 @@ public class Melee : MonoBehaviour
 }
 
 public enum Rarity { COMMON, UNCOMMON, RARE, EPIC, LEGENDARY }
-public enum SkinNoise { NONE, SPOTS, STRIPES }
-public enum SkinAffects { INVENTORY, WORLD, ALL }
+public enum SkinNoise { NONE }
+public enum SkinAffects { INVENTORY }
 
 /// <summary>A colour scheme for an item. Only what ShaderManager draws is kept: the colour offset (read as a hue),
 /// metal and gloss.</summary>
 public class ItemSkin
 {
     public string Name;
-    public Rarity Rarity;
-    public bool IsCustom, IsRainbow;
     public Vector2 ColorOffset;
     public float Metallic, Smoothness;
 
     public ItemSkin(string name, Rarity rarity, bool isCustom, bool isRainbow, SkinNoise noise, SkinAffects affects, Vector2 colorOffset,
         Vector2 v2, Vector2 v3, float f1, float f2, float f3, Vector2 v4, float metallic, float smoothness, float f4, float f5)
     {
-        Name = name; Rarity = rarity; IsCustom = isCustom; IsRainbow = isRainbow; ColorOffset = colorOffset;
+        Name = name; ColorOffset = colorOffset;
         Metallic = metallic; Smoothness = smoothness;
     }
 

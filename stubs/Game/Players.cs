@@ -99,12 +99,9 @@ public class PlayerVitals : MonoBehaviour
 
 public static class PlayerCamera
 {
-    public static bool MouseShown { get; private set; }
-
     /// <summary>Frees the mouse for a menu, or locks it back to the camera.</summary>
     public static void ToggleMouse(bool show)
     {
-        MouseShown = show;
         Cursor.visible = show;
         Cursor.lockState = show ? CursorLockMode.None : CursorLockMode.Locked;
     }

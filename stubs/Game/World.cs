@@ -329,8 +329,6 @@ public class AttachmentPurchasable : Purchasable
 /// <summary>The highlight drawn round something that can be used.</summary>
 public class Outline : MonoBehaviour
 {
-    public Color OutlineColor = Color.white;
-    public float OutlineWidth = 2f;
 }
 
 /// <summary>The end of the game, kept on the current save.</summary>

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Point, Bilinear }
+    [Flags] public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
     public class Mesh : Object
     {
@@ -16,7 +16,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public int vertexCount => _vertices.Length;
         public Bounds bounds { get; set; }
         public int subMeshCount
         {
@@ -87,7 +86,7 @@ namespace UnityEngine
         readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
         readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        readonly Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>(), _scales = new Dictionary<string, Vector2>();
+        readonly Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>();
         readonly HashSet<string> _keywords = new HashSet<string>();
         int _queue = -1;
         public Material(Shader shader) { this.shader = shader; name = ""; }
@@ -98,7 +97,6 @@ namespace UnityEngine
             foreach (var p in source._colors) _colors[p.Key] = p.Value;
             foreach (var p in source._textures) _textures[p.Key] = p.Value;
             foreach (var p in source._offsets) _offsets[p.Key] = p.Value;
-            foreach (var p in source._scales) _scales[p.Key] = p.Value;
             _keywords.UnionWith(source._keywords);
         }
         internal override Object CloneObject() => new Material(this);
@@ -106,23 +104,15 @@ namespace UnityEngine
         /// <summary>The shader's own queue unless one was set.</summary>
         public int renderQueue { get => _queue >= 0 ? _queue : shader != null ? shader.renderQueue : 2000; set => _queue = value; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get => new List<string>(_keywords).ToArray(); set { _keywords.Clear(); if (value != null) _keywords.UnionWith(value); } }
         /// <summary>True when the shader declares the property.</summary>
         public bool HasProperty(string name) => shader != null && shader.props.Contains(name);
         public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var v) ? v : Color.white;
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var v) ? v : null;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
-        public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
         public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
-        public Vector2 GetTextureScale(string name) => _scales.TryGetValue(name, out var v) ? v : Vector2.one;
-        public void SetTextureScale(string name, Vector2 value) => _scales[name] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
@@ -131,8 +121,8 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int w, h;
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public virtual int width { get => w; }
+        public virtual int height { get => h; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
@@ -140,21 +130,14 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color[] _pixels;
-        static Texture2D s_white, s_black;
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
+        static Texture2D s_white;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Resize(width, height); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
         internal void Resize(int width, int height) { w = width; h = height; _pixels = new Color[width * height]; }
         public static Texture2D whiteTexture => s_white ??= Solid(Color.white);
-        public static Texture2D blackTexture => s_black ??= Solid(Color.black);
         static Texture2D Solid(Color c) { var t = new Texture2D(4, 4) { name = "Default" }; for (int i = 0; i < 16; i++) t._pixels[i] = c; return t; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) _pixels[y * w + x] = color; }
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         internal override Object CloneObject() { var t = (Texture2D)base.CloneObject(); t._pixels = (Color[])_pixels.Clone(); return t; }
     }
 

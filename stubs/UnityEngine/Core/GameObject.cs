@@ -12,7 +12,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] components)
         {
@@ -25,11 +24,9 @@ namespace UnityEngine
         internal GameObject(string name, bool shell) { this.name = name; }
 
         public Transform transform => (Transform)comps[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => !_destroyed && _active && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (_active == value) return; _active = value; StubEngine.Refresh(this); }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         /// <summary>Adds the component and runs its Awake and OnEnable when the object is active. A Transform type
@@ -55,13 +52,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in comps) if (c is T t && !c._destroyed) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in comps) if (type.IsInstanceOfType(c) && !c._destroyed) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); foreach (var c in comps) if (c is T t && !c._destroyed) l.Add(t); return l.ToArray(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { var a = GetComponentsInChildren<T>(includeInactive); return a.Length > 0 ? a[0] : default; }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(this, includeInactive, l); return l.ToArray(); }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        static void Collect<T>(GameObject g, bool inactive, List<T> l)
+ void Collect<T>(GameObject g, bool inactive, List<T> l)
         {
             if (!inactive && !g.activeInHierarchy) return;
             foreach (var c in g.comps) if (c is T t && !c._destroyed) l.Add(t);
@@ -94,16 +87,10 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-        public string tag { get => go?.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         internal override void DestroyNow()
         {
@@ -120,12 +107,10 @@ namespace UnityEngine
         [NonSerialized] internal bool awoken, started, onEnabled;
         /// <summary>Toggling it on an active object runs OnEnable / OnDisable.</summary>
         public bool enabled { get => _enabled; set { if (_enabled == value) return; _enabled = value; StubEngine.Refresh(this); } }
-        public bool isActiveAndEnabled => onEnabled && !_destroyed;
     }
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     /// <summary>A running coroutine: a stack of enumerators (nested IEnumerators run inside it).</summary>
     public sealed class Coroutine : YieldInstruction
@@ -175,9 +160,6 @@ namespace UnityEngine
             if (c.done) routines.Remove(c);
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine == null) return; routine.done = true; routines.Remove(routine); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.ToArray()) if (c.stack.Count > 0 && c.stack.ToArray()[c.stack.Count - 1] == routine) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
-        public static void print(object message) => Debug.Log(message);
     }
 }

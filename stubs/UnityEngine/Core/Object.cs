@@ -6,20 +6,16 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
 
 #pragma warning disable 660, 661, SYSLIB0050
     public class Object
     {
-        static int s_nextId;
-        [NonSerialized] internal int _id = ++s_nextId;
         [NonSerialized] internal bool _destroyed;
         string _name = "";
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o._destroyed;
@@ -34,14 +30,10 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
         internal virtual void DestroyNow() => _destroyed = true;
         /// <summary>A copy of a plain object (not a GameObject or component).</summary>
-        internal virtual Object CloneObject() { var o = (Object)MemberwiseClone(); o._id = ++s_nextId; return o; }
+        internal virtual Object CloneObject() { var o = (Object)MemberwiseClone(); return o; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Copy(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Copy(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Copy(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => Copy(original, null, false, null);
 
         static Object Copy(Object original, Transform parent, bool stays, (Vector3, Quaternion)? pose)
         {
@@ -123,9 +115,6 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object { var all = FindObjectsByType<T>(inactive); return all.Length > 0 ? all[0] : null; }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(inactive);
         /// <summary>GameObjects, or components of GameObjects, that are alive (active ones only unless inactive is Include).</summary>
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's scene components: Camera, colliders and Physics.RaycastAll, joints, Rigidbody, renderers and MeshFilter.
+// Stand-in for Unity's scene components: Camera, colliders and Physics.RaycastAll, joints, renderers and MeshFilter.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
         public bool orthographic;
         public float orthographicSize = 5f;
         public int pixelWidth => Screen.width;
@@ -32,20 +32,18 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public bool isTrigger { get; set; }
         /// <summary>The world-space box the collider fills (rotation ignored).</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -64,17 +62,11 @@ namespace UnityEngine
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => RaycastAll(origin, direction, float.PositiveInfinity);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = DefaultRaycastLayers) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         /// <summary>Every enabled BoxCollider on an active object whose box the ray enters within maxDistance (unsorted, as in Unity).</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -86,38 +78,21 @@ namespace UnityEngine
                 foreach (var c in g.comps)
                     if (c is BoxCollider box && box.enabled && !box._destroyed && !(box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
                         && box.bounds.IntersectRay(origin, dir, out float d) && d <= maxDistance)
-                        hits.Add(new RaycastHit { point = origin + dir * d, distance = d, collider = box, normal = -dir });
+                        hits.Add(new RaycastHit { point = origin + dir * d, collider = box, normal = -dir });
             }
             return hits.ToArray();
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            hit = default; bool any = false;
-            foreach (var h in RaycastAll(origin, direction, maxDistance, layerMask)) if (!any || h.distance < hit.distance) { hit = h; any = true; }
-            return any;
-        }
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic, useGravity = true;
-        public float mass = 1f;
-        public Vector3 velocity { get; set; }
-    }
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
     }
     public class FixedJoint : Joint { }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -143,12 +118,7 @@ namespace UnityEngine
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         /// <summary>This renderer's own copy of the first material, made on first use.</summary>
-        public Material material { get => Own(0); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < _materials.Length; i++) Own(i); return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
+        public Material material { get => Own(0); }
         Material Own(int i)
         {
             if (i >= _materials.Length || _materials[i] == null) return null;
@@ -161,6 +131,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450 }
+    public enum ShadowCastingMode { Off, On }
 }

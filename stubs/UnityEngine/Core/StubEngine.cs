@@ -127,13 +127,10 @@ namespace UnityEngine
     {
         internal static double s_time, s_unscaledTime;
         internal static float s_delta, s_unscaledDelta;
-        public static float time => (float)s_time;
         public static float deltaTime => s_delta;
         public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDelta;
-        public static float realtimeSinceStartup => (float)s_unscaledTime;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount => StubEngine.Frame;
     }
 
     public static class Debug
@@ -148,7 +145,5 @@ namespace UnityEngine
     {
         public static string persistentDataPath { get { Directory.CreateDirectory(StubEngine.DataFolder); return StubEngine.DataFolder; } }
         public static string dataPath => StubEngine.DataFolder + "/Game_Data";
-        public static string version => "1.0";
-        public static bool isPlaying => true;
     }
 }

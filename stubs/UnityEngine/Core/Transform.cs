@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Transform: parent/child hierarchy with local and world position, rotation and scale.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Vector3 lp;
         internal Quaternion lr = Quaternion.identity;
@@ -14,11 +13,10 @@ namespace UnityEngine
         [NonSerialized] internal List<Transform> kids = new List<Transform>();
         protected internal Transform() { }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent { get => _parent; }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => kids.Count;
         public Transform GetChild(int index) => kids[index];
-        public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
         /// <summary>A child by name, or by a path such as "a/b".</summary>
         public Transform Find(string n)
         {
@@ -36,18 +34,14 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
         public Vector3 position { get => _parent == null ? lp : _parent.TransformPoint(lp); set => lp = _parent == null ? value : _parent.InverseTransformPoint(value); }
         public Quaternion rotation { get => _parent == null ? lr : _parent.rotation * lr; set => lr = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; }
         /// <summary>World scale as the product of the local scales (ignoring skew from rotated parents).</summary>
         public Vector3 lossyScale => _parent == null ? ls : Vector3.Scale(_parent.lossyScale, ls);
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { lp = position; lr = rotation; }
-        public void Translate(Vector3 d) => position += d;
 
         public Vector3 TransformPoint(Vector3 p) { var q = lp + lr * Vector3.Scale(ls, p); return _parent == null ? q : _parent.TransformPoint(q); }
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -55,12 +49,8 @@ namespace UnityEngine
             if (_parent != null) p = _parent.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(lr) * (p - lp), ls);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         /// <summary>Moves this under p (null = the scene root), at the end of p's children. With worldPositionStays the
         /// world pose is kept, else the local one. Objects whose activity changes get OnEnable / OnDisable.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
@@ -84,8 +74,5 @@ namespace UnityEngine
             var l = _parent.kids; l.Remove(this);
             l.Insert(Mathf.Clamp(index, 0, l.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var k in kids.ToArray()) k.SetParent(null, true); }
     }
 }

@@ -1,8 +1,6 @@
 // Stands in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin), Screen and Cursor.
 // Nothing is drawn: every window title, label, box, button and text field is recorded as the frame's
 // screen text (see StubScreen), and a button returns true in the frame the host clicks it.
-using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -12,7 +10,7 @@ namespace UnityEngine
         public static int height { get { return 1080; } }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -25,7 +23,6 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new GUIContent("");
         public string text { get; set; }
-        public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
     }
 
@@ -74,8 +71,8 @@ namespace UnityEngine
 
     public class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle();
-        public GUIStyle window { get; set; } = new GUIStyle { padding = new RectOffset(8, 8, 20, 8) };
+        public GUIStyle label { get; } = new GUIStyle();
+        public GUIStyle window { get; } = new GUIStyle { padding = new RectOffset(8, 8, 20, 8) };
     }
 
     /// <summary>A width or height for a layout element; nothing is laid out, so it is only carried.</summary>
@@ -85,7 +82,7 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
         static GUISkin _skin;
-        public static GUISkin skin { get { return _skin ?? (_skin = new GUISkin()); } set { _skin = value; } }
+        public static GUISkin skin { get { return _skin ?? (_skin = new GUISkin()); } }
 
         /// <summary>Records the title, then draws the window's contents; the rect comes back unchanged (nothing drags it).</summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
@@ -98,7 +95,6 @@ namespace UnityEngine
         public static void DragWindow(Rect position) { }
         public static void Box(Rect position, GUIContent content) { StubUI.Record(content == null ? null : content.text); }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { StubUI.Record(content == null ? null : content.text); }
-        public static bool Button(Rect position, string text) { return StubUI.Button(text); }
     }
 
     public static class GUILayout

@@ -49,9 +49,8 @@ namespace UnityEngine.InputSystem
     public class PlayerInput : MonoBehaviour
     {
         public InputActionAsset actions { get; set; }
-        public bool inputIsActive { get; private set; } = true;
-        public void ActivateInput() { inputIsActive = true; }
-        public void DeactivateInput() { inputIsActive = false; }
+        public void ActivateInput() { }
+        public void DeactivateInput() { }
     }
 
     public class InputActionAsset : ScriptableObject
@@ -86,13 +85,6 @@ namespace UnityEngine.InputSystem
         }
         public ReadOnlyArray<InputBinding> bindings { get { return new ReadOnlyArray<InputBinding>(_bindings.ToArray()); } }
         public void AddBinding(string path) { _bindings.Add(new InputBinding(path)); }
-        /// <summary>A player's rebinding: the override path wins over the default one.</summary>
-        public void ApplyBindingOverride(int bindingIndex, string path)
-        {
-            var b = _bindings[bindingIndex];
-            b.overridePath = path;
-            _bindings[bindingIndex] = b;
-        }
     }
 
     public struct InputBinding
@@ -110,7 +102,6 @@ namespace UnityEngine.InputSystem.Controls
         readonly Func<bool> _down;
         public ButtonControl(Func<bool> down) { _down = down; }
         /// <summary>Host presses last one frame, so a button is down exactly in the frame it was pressed.</summary>
-        public bool isPressed { get { return _down(); } }
         public bool wasPressedThisFrame { get { return _down(); } }
     }
 

@@ -24,16 +24,10 @@ namespace UnityEngine
             }
         }
 
-        public static string Text { get { return string.Join("\n", Lines); } }
-
         /// <summary>Next frame, the IMGUI button (or toolbar entry) with this label returns true once.
         /// A button of last frame with exactly this label wins, else the first whose label contains it;
         /// nth picks a later one of the same label.</summary>
         public static void ClickButton(string labelContains, int nth = 1) { StubUI.WantButton = labelContains; StubUI.WantNth = nth; }
-
-        /// <summary>Next frame, the IMGUI text field at this index in the frame, or the first right after a label
-        /// containing this, returns the given text once.</summary>
-        public static void TypeInto(string fieldLabelOrIndex, string text) { StubUI.WantField = fieldLabelOrIndex; StubUI.WantText = text; }
 
         /// <summary>Clicks for one frame at the centre of the shown canvas text equal to (else containing)
         /// this, or of its parent Image when it has one. False when no such text is shown.</summary>
@@ -85,12 +79,11 @@ namespace UnityEngine
     {
         static List<string> _lines = new List<string>(), _buttons = new List<string>(), _lastButtons = new List<string>();
         internal static List<string> Shown = new List<string>();
-        internal static string WantButton, WantField, WantText;
+        internal static string WantButton;
         internal static int WantNth = 1;
         static int _skip;
-        static string _click, _field, _fieldText;
+        static string _click;
         static bool _clickContains;
-        static int _fieldIndex;
         static GameObject _uiTarget;
 
         /// <summary>Applies the host's pending presses and clicks, and starts a new IMGUI record.</summary>
@@ -107,7 +100,6 @@ namespace UnityEngine
                 if (_click == null) _click = WantButton;
                 WantButton = null; _skip = WantNth - 1;
             }
-            _field = WantField; _fieldText = WantText; WantField = null; _fieldIndex = 0;
             _uiTarget = StubInput.Clicking ? Handler(StubInput.MousePosition) : null;
         }
 
@@ -116,7 +108,7 @@ namespace UnityEngine
         {
             Shown = _lines;
             _lastButtons = _buttons;
-            _click = _field = null;
+            _click = null;
             var go = _uiTarget;
             _uiTarget = null;
             if (go != null && go.activeInHierarchy)
@@ -139,7 +131,7 @@ namespace UnityEngine
             StubInput.Reset();
             Cursor.Reset();
             _lines = new List<string>(); Shown = new List<string>(); _buttons = new List<string>(); _lastButtons = new List<string>();
-            WantButton = WantField = WantText = _click = _field = _fieldText = null;
+            WantButton = _click = null;
             _uiTarget = null;
         }
 
@@ -164,12 +156,6 @@ namespace UnityEngine
 
         internal static string TextField(string text, int maxLength)
         {
-            string index = (_fieldIndex++).ToString();
-            if (_field != null && (_field == index || (_lines.Count > 0 && _lines[_lines.Count - 1].Contains(_field))))
-            {
-                text = _fieldText;
-                _field = null;
-            }
             text = text ?? "";
             if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             Record(text);

@@ -7,7 +7,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028
+        TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, Bottom = 1026
     }
 
     public class TMP_FontAsset : ScriptableObject { }

@@ -6,13 +6,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public Camera worldCamera { get; set; }
+        public Camera worldCamera { get; }
     }
 
     public sealed class CanvasRenderer : Component { }
@@ -45,12 +45,6 @@ namespace UnityEngine
                 sizeDelta += d;
                 anchoredPosition += d * pivot;
             }
-        }
-
-        /// <summary>The rectangle in its own space, the pivot at the origin.</summary>
-        public Rect rect
-        {
-            get { Vector2 s, o, size; Layout(out s, out o, out size); return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y); }
         }
 
         // Maps own space to the screen (or to a world-space canvas's own space): p' = p * s + o.
@@ -151,7 +145,6 @@ namespace UnityEngine.Events
         internal readonly List<Delegate> Calls = new List<Delegate>();
         /// <summary>Listeners set up in the editor; the stand-in has no editor, so none.</summary>
         public int GetPersistentEventCount() { return 0; }
-        public void RemoveAllListeners() { Calls.Clear(); }
     }
 
     public class UnityEvent : UnityEventBase
@@ -162,7 +155,6 @@ namespace UnityEngine.Events
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0> call) { Calls.Add(call); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls.ToArray()) a(arg0); }
     }
 }
@@ -175,8 +167,7 @@ namespace UnityEngine.EventSystems
 
     public enum EventTriggerType
     {
-        PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move,
-        InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel
+        PointerDown, PointerUp, PointerClick, Submit
     }
 
     /// <summary>Runs its entries' callbacks for pointer events; the stand-in's clicks send PointerDown, PointerUp and PointerClick.</summary>
@@ -191,7 +182,7 @@ namespace UnityEngine.EventSystems
         }
 
         List<Entry> _triggers = new List<Entry>();
-        public List<Entry> triggers { get { return _triggers; } set { _triggers = value; } }
+        public List<Entry> triggers { get { return _triggers; } }
 
         internal void Fire(EventTriggerType type)
         {
@@ -208,7 +199,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        public bool raycastTarget { get; } = true;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
 
@@ -236,8 +227,8 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
@@ -252,7 +243,7 @@ namespace UnityEngine.UI
     /// <summary>Stacks its active children top-down in sibling order against the top-left corner, spacing apart.</summary>
     public class VerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
+        public float spacing { get; }
 
         public override void SetLayoutVertical()
         {
