@@ -43,7 +43,8 @@ namespace HtfExpanded.Tests
         [Fact]
         public void PerSaveDataFollowsSaveAndLoad()
         {
-            using (Host h = Start())
+            // No mutation or pickup, so the catch cannot grant luck of its own.
+            using (Host h = Start("EnableMutations=False", "EnablePickups=False"))
             {
                 Only(h, Cod);
                 h.Run("chat /luck 12");
@@ -157,7 +158,7 @@ namespace HtfExpanded.Tests
         [Fact]
         public void FishIsDrawnToItsWeight()
         {
-            using (Host h = Start("Variant.1.Chance=0", "Variant.2.Chance=0", "Variant.3.Chance=1"))
+            using (Host h = Start("Variant.1.Chance=0", "Variant.2.Chance=0", "Variant.3.Chance=1", "EnablePickups=False"))
             {
                 Only(h, Cod);
                 h.Run("fish 1 hold");
