@@ -113,20 +113,29 @@ namespace HtfExpanded.Tests
         [Fact]
         public void MutationNamesPricesAndFeeds()
         {
-            // Every fish mutates, and only into Gorged (value x1.1, heal x1.3, fullness x1.6).
-            string[] cfg = Enumerable.Range(1, 10).Select(i => "Mutation." + i + ".Weight=" + (i == 2 ? 1 : 0))
-                .Concat(new[] { "MutationChanceBase=1", "EnablePickups=False", "EnableVariants=False" }).ToArray();
+            // Every fish mutates, into Gorged (value x1.1, heal x1.3, fullness x1.6) or Venomous (poisons the eater),
+            // chosen here through the debug menu's "force a mutation" buttons.
+            string[] cfg = Enumerable.Range(1, 10).Select(i => "Mutation." + i + ".Weight=" + (i == 2 || i == 3 ? 1 : 0))
+                .Concat(new[] { "MutationChanceBase=1", "EnablePickups=False", "EnableVariants=False", "EnableDebugMenu=True" }).ToArray();
             using (Host h = Start(cfg))
             {
                 Only(h, Cod);
                 h.Run("fish");
+                h.Run("hold 4");
+                h.Run("key F1");
+                h.Run("click Fish");
+                h.Run("click Gorged #2");
                 Item fish = Caught(h);
                 Assert.Contains("Gorged", fish.GetName());
                 Assert.Equal(13, ((Creature)fish).HealAmount);
                 Assert.Equal((int)((int)(fish.DefaultWorth * fish._syncedRandomWeight.Value) * (double)1.1f), fish.TotalWorth);
-                h.Run("hold 4");
                 h.Run("eat");
                 Assert.Equal(50 + 32, h.Player.Vitals._syncedFullness.Value);   // the Cod feeds 20
+                h.Run("fish");
+                h.Run("hold 4");
+                h.Run("click Venomous #2");
+                Assert.Contains("poisoned", h.Run("eat"));
+                Assert.True(h.Player.Vitals._syncedPoison.Value > 0);
             }
         }
 
