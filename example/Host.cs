@@ -27,7 +27,6 @@ namespace HtfExample
     /// </summary>
     public sealed class Host : IDisposable
     {
-        public const string HarmonyId = "com.jordan.htfexpanded";
         const string Usage = "commands: chat TEXT | fish [N] [hold] | hold SLOT | eat | hit N | kill SCORE | use luck|ascension | buy STALL"
             + " | money N [Dollars|Doubloons] | finish | menu | load NAME | save | key NAME | click TEXT [#N] | frames N | wait SECONDS"
             + " | screen | look | recv TEXT | quit";
@@ -100,7 +99,7 @@ namespace HtfExample
 
         public void Dispose()
         {
-            new HarmonyLib.Harmony(HarmonyId).UnpatchAll(HarmonyId);
+            new HarmonyLib.Harmony(HtfExpanded.ModInfo.Guid).UnpatchAll(HtfExpanded.ModInfo.Guid);
             ResetGame();
         }
 

@@ -333,8 +333,7 @@
                   int total = HotbarSlots(inv);
                   Item holding = null;
                   try { holding = inv.SyncedCurItem; } catch { }
-                  // IsFull is checked again on every pass because each deposit adds one item.
-                  for (int s = 0; s < total && !IsFull; s++)
+                  for (int s = 0; s < total; s++)
                   {
                       Item item = HotbarItem(inv, s);
                       // Skips the held item here so that its refusal does not stop the loop.

@@ -76,12 +76,15 @@ namespace HtfExpanded
         private static void LoadAllPre() { Hooks.BeforeLoadAllServers(); }
         private static void ServerStartPost() { Hooks.OnStartServer(); }
 
-        /// <summary>A world has loaded: the mod's state first, then a wrapped balance is mended.</summary>
-        private static void LoadedPost() { Hooks.OnServerLoaded(); Money.RepairIfWrapped(); }
+        /// <summary>
+        /// A world has loaded: the mod's state first, then a wrapped balance is mended, then the
+        /// menus are built again, so a switch saved in the settings panel takes effect.
+        /// </summary>
+        private static void LoadedPost() { Hooks.OnServerLoaded(); Money.RepairIfWrapped(); Hooks.Bootstrap(); }
         private static void SavePost() { Hooks.OnSaveServer(); }
 
         /// <summary>
-        /// The UI exists once the main menu shows, so the mod's menus are built then, once. The
+        /// The UI exists once the main menu shows, so the mod's menus are first built then. The
         /// menu button has no setting of its own: the settings live in the panel it opens.
         /// </summary>
         private static void MainMenuPost(CanvasManager __instance)

@@ -13,7 +13,7 @@ namespace HtfExpanded
         public float Weight;
         // What it sells for, in place of the donor fish's worth.
         public int Worth;
-        // The model file's name, without ".obj", under HowToFishExpanded/models.
+        // The model file's name, without ".obj", in the models folder.
         public string Model;
 
         public Pickup(string name, float weight, int worth, string model)

@@ -19,7 +19,7 @@ namespace HtfExpanded.Tests
         {
             using (Host h = Start())
             {
-                string cfg = File.ReadAllText(Application.persistentDataPath + "/HowToFishExpanded.cfg");
+                string cfg = File.ReadAllText(Cfg.Path);
                 Assert.Contains("ConfigVersion=" + Cfg.Version, cfg);
                 Assert.Contains("EnableDebugMenu=False", cfg);
                 Assert.Matches(@"patched (\d+) of \1 game methods", h.StartLog);
@@ -250,11 +250,14 @@ namespace HtfExpanded.Tests
             using (Host h = Start())
             {
                 h.Run("menu");
-                h.Run("click How To Fish - Extended");
+                h.Run("click " + ModInfo.Name);
                 Assert.True(Shows("Settings"));
-                h.Run("click Off #1");   // Extra hooks, the first setting that is off
+                h.Run("click Off #2");   // Debug menu, the second setting that is off
                 Assert.Contains("settings saved", h.Run("click Save"));
-                Assert.Contains("EnableExtraHooks=True", File.ReadAllText(Application.persistentDataPath + "/HowToFishExpanded.cfg"));
+                Assert.Contains("EnableDebugMenu=True", File.ReadAllText(Cfg.Path));
+                h.Run("load World 1");   // the next game takes it up
+                h.Run("key F1");
+                Assert.True(Shows("(debug)"));
             }
         }
 
@@ -283,7 +286,9 @@ namespace HtfExpanded.Tests
         [Fact]
         public void CustomModelDressesTheLuckStand()
         {
-            string dir = NewDir(), models = dir + "/HowToFishExpanded/models";
+            string dir = NewDir();
+            StubEngine.DataFolder = dir;
+            string models = Assets.ModelDir;
             Directory.CreateDirectory(models);
             File.WriteAllText(models + "/luckstand.obj", "mtllib luckstand.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nusemtl wood\nf 1/1 2/2 3/3 4/4\n");
             File.WriteAllText(models + "/luckstand.mtl", "newmtl wood\nmap_Kd wood.png\n");
@@ -309,8 +314,9 @@ namespace HtfExpanded.Tests
         public void StandGoesToTheSpotSavedInStandspots()
         {
             string dir = NewDir();
-            Directory.CreateDirectory(dir + "/HowToFishExpanded");
-            File.WriteAllText(dir + "/HowToFishExpanded/standspots.txt", "luck 0 -196 2 588 90 by the shop\n");
+            StubEngine.DataFolder = dir;
+            Directory.CreateDirectory(Luck.ModFolder);
+            File.WriteAllText(Spots.Path, "luck 0 -196 2 588 90 by the shop\n");
             using (Host h = new Host(dir))
             {
                 Transform t = Stand("LuckPurchasable").transform;

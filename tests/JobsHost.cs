@@ -22,14 +22,14 @@ namespace HtfExpanded.Tests
         public static Host Start(params string[] cfg)
         {
             string dir = NewDir();
-            Directory.CreateDirectory(dir);
+            StubEngine.DataFolder = dir;
             // A file at the current version is read as it stands.
             if (cfg.Length > 0)
-                File.WriteAllText(Path.Combine(dir, "HowToFishExpanded.cfg"), "ConfigVersion=" + Cfg.Version + "\n" + string.Join("\n", cfg) + "\n");
+                File.WriteAllText(Cfg.Path, "ConfigVersion=" + Cfg.Version + "\n" + string.Join("\n", cfg) + "\n");
             return new Host(dir);
         }
 
-        public static string ModDir { get { return Application.persistentDataPath + "/HowToFishExpanded"; } }
+        public static string ModDir { get { return Luck.ModFolder; } }
 
         /// <summary>Only this species bites.</summary>
         public static void Only(Host h, byte id) { h.Water.SpeciesIds.RemoveAll(s => s != id); }

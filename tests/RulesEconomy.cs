@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using FishNet;
 using HtfExpanded;
 using UnityEngine;
 using Xunit;
@@ -20,7 +19,7 @@ namespace HtfExpanded.Tests
             string old = "# old\nConfigVersion=19\nLuckMaxLevel=60\nLuckCostGrowth=1.3\nLuckBaseCost=500\nAscensionHpGrowth=2\n"
                 + "FishScaleExponent=0.33330\nFishScaleMax=4\nScaleBossFish=false\nEnableExtraHooks=True\nHookCount=3\n"
                 + "GunCostGrowth=1.5\nUnknown=1\n";
-            string path = TestEnv.Write("HowToFishExpanded.cfg", old);
+            string path = TestEnv.Write(Cfg.Path, old);
             File.WriteAllText(path + ".v19.bak", "an earlier backup");
             Cfg.EnsureLoaded();
 
@@ -43,7 +42,7 @@ namespace HtfExpanded.Tests
 
             // A file without the marker counts as version 1, so every step applies.
             TestEnv.ReloadCfg();
-            TestEnv.Write("HowToFishExpanded.cfg", "ExtraGunTiers=5\nGunCostGrowth=1.75\n");
+            TestEnv.Write(Cfg.Path, "ExtraGunTiers=5\nGunCostGrowth=1.75\n");
             Cfg.EnsureLoaded();
             Assert.Equal(-1, Cfg.ExtraGunTiers);
             Assert.Equal(1.75f, Cfg.GunCostGrowth);
@@ -53,7 +52,7 @@ namespace HtfExpanded.Tests
         [Fact]
         public void CfgDowngradeKeepsEveryValueAndCurrentFileIsLeftAlone()
         {
-            string path = TestEnv.Write("HowToFishExpanded.cfg", "ConfigVersion=40\nLuckMaxLevel=60\nFishScaleExponent=0.3333\nFoo=bar\n");
+            string path = TestEnv.Write(Cfg.Path, "ConfigVersion=40\nLuckMaxLevel=60\nFishScaleExponent=0.3333\nFoo=bar\n");
             Cfg.EnsureLoaded();
             Assert.Equal(60, Cfg.LuckMaxLevel);
             Assert.Equal(0.3333f, Cfg.FishScaleExponent);
@@ -61,10 +60,11 @@ namespace HtfExpanded.Tests
             Assert.Contains("ConfigVersion=" + Cfg.Version, File.ReadAllText(path));
 
             TestEnv.Fresh();
-            string text = "ConfigVersion=" + Cfg.Version + "\nLuckMaxLevel=60\nFoo=bar\n";
-            path = TestEnv.Write("HowToFishExpanded.cfg", text);
+            string text = "ConfigVersion=" + Cfg.Version + "\nLuckMaxLevel=60\nMutation.2.Weight=7  # Gorged\nFoo=bar\n";
+            path = TestEnv.Write(Cfg.Path, text);
             Cfg.EnsureLoaded();
             Assert.Equal(60, Cfg.LuckMaxLevel);
+            Assert.Equal(7f, Mutations.All[1].Weight);       // the note after the number is passed over
             Assert.Equal(text.Replace("\n", Environment.NewLine), File.ReadAllText(path));
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path), "*.bak"));
         }
@@ -142,6 +142,7 @@ namespace HtfExpanded.Tests
             mm._money.Value = int.MaxValue - 647;
             Assert.Equal(500, Money.ClampCredit(500));
             Assert.Equal(647, Money.ClampCredit(1000));
+            Assert.Equal(-1000, Money.ClampCredit(-1000));    // a charge is never clipped
             Cfg.PreventMoneyOverflow = false;
             Assert.Equal(1000, Money.ClampCredit(1000));
             mm._money.Value = -5;
@@ -219,9 +220,7 @@ namespace HtfExpanded.Tests
             Assert.False(Net.InterceptChat(0, "HTFX|luck=9"));
             Assert.Equal(1, Luck.Level);
 
-            InstanceFinder.StartServer();
-            var server = TestEnv.Make<Server>();
-            InstanceFinder.ServerManager.Spawn(server.gameObject);
+            TestEnv.StartHost();
             Assert.True(Net.InterceptChat(0, Marker + "luck=9;asc=9"));
             Assert.Equal(1, Luck.Level);
             Assert.Equal(0, Ascension.Level);

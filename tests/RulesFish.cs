@@ -135,6 +135,17 @@ namespace HtfExpanded.Tests
             Cfg.MutationChanceBase = 1f;
             Assert.Null(Mutations.MutationOf(fish));
             Assert.Equal(0, Variants.TierOf(fish));
+
+            // A queued Mutation Catalyst charge passes a pickup by and goes on the next real fish.
+            TestEnv.StartHost();
+            Cfg.MutationChanceBase = 0f;
+            Mutations.ForceNextMutation = true;
+            Mutations.OnCaught(fish, null);
+            Assert.True(Mutations.ForceNextMutation);
+            Creature real = TestEnv.Fish(1f);
+            Mutations.OnCaught(real, null);
+            Assert.False(Mutations.ForceNextMutation);
+            Assert.NotNull(Mutations.MutationOf(real));
             Item notACreature = TestEnv.Make<Item>();
             notACreature._syncedRandomWeight.Value = w;
             Assert.Null(Pickups.PickupOf(notACreature));

@@ -97,9 +97,15 @@ namespace HtfExpanded.Tests
             return mm;
         }
 
-        public static string Write(string relative, string text)
+        /// <summary>This process is the host, with the game's Server spawned.</summary>
+        public static void StartHost()
         {
-            string path = Path.Combine(Application.persistentDataPath, relative);
+            InstanceFinder.StartServer();
+            InstanceFinder.ServerManager.Spawn(Make<Server>().gameObject);
+        }
+
+        public static string Write(string path, string text)
+        {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text.Replace("\n", Environment.NewLine));
             return path;

@@ -41,7 +41,7 @@ namespace BepInEx.Logging
     /// <summary>Writes "[Level  :Source] message" lines to standard output, as the loader's console does.</summary>
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }

@@ -39,7 +39,6 @@ namespace FishNet.Object
         public bool IsSpawned => _spawned;
         public bool IsServerInitialized => _server;
 
-        public virtual void OnStartNetwork() { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
     }
@@ -60,7 +59,7 @@ namespace FishNet.Managing.Server
 {
     public class ServerManager
     {
-        /// <summary>Takes the object into the network world: OnStartNetwork, then OnStartServer (when this process is
+        /// <summary>Takes the object into the network world: OnStartServer (when this process is
         /// the server), then OnStartClient, on each NetworkBehaviour of it and its children, once.</summary>
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)
         {
@@ -68,7 +67,6 @@ namespace FishNet.Managing.Server
             {
                 if (nb._spawned) continue;
                 nb._spawned = true;
-                nb.OnStartNetwork();
                 if (InstanceFinder.IsServerStarted) { nb._server = true; nb.OnStartServer(); }
                 if (InstanceFinder.IsClientStarted) { nb.OnStartClient(); }
             }

@@ -7,9 +7,6 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
-        public bool orthographic;
-        public float orthographicSize = 5f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         /// <summary>The first enabled camera on an active object.</summary>
@@ -21,11 +18,11 @@ namespace UnityEngine
                 return null;
             }
         }
-        /// <summary>Perspective (or orthographic) projection onto the screen; z is the depth in front of the camera.</summary>
+        /// <summary>Perspective projection onto the screen with a 60 degree vertical field of view; z is the depth in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 world)
         {
             Vector3 p = Quaternion.Inverse(transform.rotation) * (world - transform.position);
-            float h = orthographic ? orthographicSize : p.z * (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2);
+            float h = p.z * (float)Math.Tan(30f * Mathf.Deg2Rad);
             float aspect = (float)pixelWidth / pixelHeight;
             if (h == 0) h = 1e-6f;
             return new Vector3((p.x / (h * aspect) + 1) / 2 * pixelWidth, (p.y / h + 1) / 2 * pixelHeight, p.z);

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using TMPro;
@@ -115,9 +114,6 @@ namespace UnityEngine
             {
                 try
                 {
-                    var et = go.GetComponent<EventTrigger>();
-                    if (et != null && et.enabled)
-                        foreach (var t in new[] { EventTriggerType.PointerDown, EventTriggerType.PointerUp, EventTriggerType.PointerClick }) et.Fire(t);
                     var b = go.GetComponent<Button>();
                     if (b != null && b.enabled && b.interactable && b.onClick != null) b.onClick.Invoke();
                 }
@@ -208,12 +204,12 @@ namespace UnityEngine
         }
 
         /// <summary>As the EventSystem does: the top-most raycast target under the point, then the nearest object
-        /// at or above it with a Button or EventTrigger.</summary>
+        /// at or above it with a Button.</summary>
         static GameObject Handler(Vector2 at)
         {
             var hit = Graphics(true).LastOrDefault(g => g.raycastTarget && g.rectTransform != null && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, at));
             for (var t = hit == null ? null : hit.transform; t != null; t = t.parent)
-                if (t.GetComponent<Button>() != null || t.GetComponent<EventTrigger>() != null) return t.gameObject;
+                if (t.GetComponent<Button>() != null) return t.gameObject;
             return null;
         }
     }

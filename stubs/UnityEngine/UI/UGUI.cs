@@ -138,7 +138,6 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
     {
@@ -152,43 +151,28 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) { Calls.Add(call); }
         public void Invoke() { foreach (UnityAction a in Calls.ToArray()) a(); }
     }
-
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Calls.ToArray()) a(arg0); }
-    }
 }
 
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
 
-    public class BaseEventData { }
-
     public enum EventTriggerType
     {
         PointerDown, PointerUp, PointerClick, Submit
     }
 
-    /// <summary>Runs its entries' callbacks for pointer events; the stand-in's clicks send PointerDown, PointerUp and PointerClick.</summary>
+    /// <summary>Its entries, each for one event type; the stand-in's clicks go to Buttons only.</summary>
     public class EventTrigger : MonoBehaviour
     {
-        public class TriggerEvent : UnityEngine.Events.UnityEvent<BaseEventData> { }
         [Serializable]
         public class Entry
         {
             public EventTriggerType eventID = EventTriggerType.PointerClick;
-            public TriggerEvent callback = new TriggerEvent();
         }
 
         List<Entry> _triggers = new List<Entry>();
         public List<Entry> triggers { get { return _triggers; } }
-
-        internal void Fire(EventTriggerType type)
-        {
-            foreach (var e in _triggers.ToArray())
-                if (e.eventID == type && e.callback != null) e.callback.Invoke(new BaseEventData());
-        }
     }
 }
 
@@ -235,39 +219,11 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight { get; set; }
     }
 
-    public abstract class LayoutGroup : UIBehaviour
-    {
-        public abstract void SetLayoutVertical();
-    }
-
-    /// <summary>Stacks its active children top-down in sibling order against the top-left corner, spacing apart.</summary>
-    public class VerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; }
-
-        public override void SetLayoutVertical()
-        {
-            var rt = (RectTransform)transform;
-            float y = 0f;
-            for (int i = 0; i < rt.childCount; i++)
-            {
-                var c = rt.GetChild(i) as RectTransform;
-                if (c == null || !c.gameObject.activeSelf) continue;
-                c.anchorMin = c.anchorMax = new Vector2(0f, 1f);
-                c.anchoredPosition = new Vector2(c.pivot.x * c.sizeDelta.x, -y - (1f - c.pivot.y) * c.sizeDelta.y);
-                y += c.sizeDelta.y + spacing;
-            }
-        }
-    }
+    public abstract class LayoutGroup : UIBehaviour { }
 
     public static class LayoutRebuilder
     {
-        /// <summary>The stand-in lays the group out at once rather than before the next draw.</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect)
-        {
-            if (rect == null) return;
-            var g = rect.GetComponent<LayoutGroup>();
-            if (g != null && g.enabled) g.SetLayoutVertical();
-        }
+        /// <summary>The stand-in has no layout group that arranges anything, so there is nothing to rebuild.</summary>
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 }
