@@ -49,9 +49,9 @@ namespace HtfExpanded.Tests
                 Only(h, Cod);
                 h.Run("chat /luck 12");
                 h.Run("fish");
-                foreach (string f in Directory.GetFiles(ModDir, "World 1.*")) File.Delete(f);
+                foreach (string f in Directory.GetFiles(Luck.ModFolder, "World 1.*")) File.Delete(f);
                 h.Run("save");
-                Assert.True(File.Exists(ModDir + "/World 1.luck.dat") && File.Exists(ModDir + "/World 1.catches.dat"));
+                Assert.True(File.Exists(Luck.ModFolder + "/World 1.luck.dat") && File.Exists(Luck.ModFolder + "/World 1.catches.dat"));
                 h.Run("load World 2");
                 Assert.Contains("luck is level 0", h.Run("chat /luck"));
                 Assert.Contains("0 this save", h.Run("chat /catches"));
@@ -227,7 +227,7 @@ namespace HtfExpanded.Tests
                 var lines = StubScreen.Lines.ToList();
                 Assert.Contains("Cod", lines);
                 Assert.Equal("2", lines[lines.IndexOf("Caught this save") + 1]);
-                Assert.True(File.Exists(ModDir + "/lifetime.catches.dat"));
+                Assert.True(File.Exists(Luck.ModFolder + "/lifetime.catches.dat"));
             }
         }
 

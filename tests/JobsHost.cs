@@ -29,8 +29,6 @@ namespace HtfExpanded.Tests
             return new Host(dir);
         }
 
-        public static string ModDir { get { return Luck.ModFolder; } }
-
         /// <summary>Only this species bites.</summary>
         public static void Only(Host h, byte id) { h.Water.SpeciesIds.RemoveAll(s => s != id); }
 
