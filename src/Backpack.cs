@@ -306,9 +306,14 @@
 
                   StoredItem stored = FromSaved(saved, item);
                   Items.Add(stored);
-                  // The file is written before the item leaves the hotbar. If saving fails it is
-                  // only logged, and the item is still removed.
-                  SaveNow();                       // (2)
+                  // The file is written before the item leaves the hotbar. If saving fails the
+                  // entry is taken back out and the item stays where it was.
+                  if (!SaveNow())                  // (2)
+                  {
+                      Items.RemoveAt(Items.Count - 1);
+                      why = "Could not write the storage file - see the log.";
+                      return false;
+                  }
 
                   inv.RemoveItem(item);            // (3)
                   // RemoveItem runs first, so the inventory no longer refers to the object when it
@@ -483,7 +488,7 @@
               catch (Exception ex) { Log.Ex("Backpack.LoadForCurrentSave", ex); }
           }
 
-          public static void SaveNow()
+          public static bool SaveNow()
           {
               try
               {
@@ -491,11 +496,12 @@
                   // Falls back to the name captured at load time, so saving during teardown still
                   // goes to the right file.
                   if (string.IsNullOrEmpty(name)) name = _saveName;
-                  if (string.IsNullOrEmpty(name)) return;
+                  if (string.IsNullOrEmpty(name)) return true;
                   Directory.CreateDirectory(ModFolder);
                   WriteFile(PathFor(name));
+                  return true;
               }
-              catch (Exception ex) { Log.Ex("Backpack.SaveNow", ex); }
+              catch (Exception ex) { Log.Ex("Backpack.SaveNow", ex); return false; }
           }
 
           private static void WriteFile(string path)

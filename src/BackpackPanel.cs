@@ -392,7 +392,7 @@ namespace HtfExpanded
                 _tabCreditsBg.color = _tab == Tab.Credits ? TabOn : TabOff;
                 // Hotspots were cleared by ClearBody, so the tabs are registered again on every
                 // redraw. Base is set after the colour so hover restores the right on/off shade.
-                var t1 = Clickable(_tabStorageBg, delegate { _tab = Tab.Storage; _page = 0; Refresh(); }); t1.Base = _tabStorageBg.color;
+                var t1 = Clickable(_tabStorageBg, delegate { _tab = Tab.Storage; _page = 0; RequestPageIfClient(); Refresh(); }); t1.Base = _tabStorageBg.color;
                 var t2 = Clickable(_tabTrophiesBg, delegate { _tab = Tab.Trophies; _page = 0; Refresh(); }); t2.Base = _tabTrophiesBg.color;
                 var t3 = Clickable(_tabCreditsBg, delegate { _tab = Tab.Credits; _page = 0; Refresh(); }); t3.Base = _tabCreditsBg.color;
 

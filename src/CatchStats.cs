@@ -130,8 +130,7 @@ namespace HtfExpanded
                 // Lifetime bests are updated silently; only the per-save best triggers the log tag
                 // and the toast.
                 if (weight > life.TierBestWeight[tier]) life.TierBestWeight[tier] = weight;
-                // PerSave.TotalWorth is never updated here, so per-save files keep worth at 0
-                // unless it was loaded from disk.
+                per.TotalWorth = SaturateAdd(per.TotalWorth, worth);
                 life.TotalWorth = SaturateAdd(life.TotalWorth, worth);
 
                 // Tier names are read at tier - 1 because slot 0 is the ordinary slot with no
@@ -328,22 +327,22 @@ namespace HtfExpanded
                 long worth;
                 if (!long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out worth)) worth = 0;
 
-                // The file's tier width isn't stored; fields are read by the current list's width,
-                // so after the list changes, weights shift into the wrong slots or land in count
-                // slots.
-                int tiers = TierCount() + 1;
+                // The file's tier width isn't stored but follows from the field count (counts,
+                // then bests); the overlap with the current list's width is read.
+                int width = (parts.Length - 1) / 2;
+                int tiers = Math.Min(TierCount() + 1, width);
                 SpeciesRecord rec = new SpeciesRecord(key, TierCount());
                 rec.TotalWorth = worth;
-                for (int t = 0; t < tiers && t + 1 < parts.Length; t++)
+                for (int t = 0; t < tiers; t++)
                 {
                     int c;
                     if (int.TryParse(parts[t + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out c))
                         rec.TierCounts[t] = Math.Max(0, c);
                 }
-                for (int t = 0; t < tiers && t + 1 + tiers < parts.Length; t++)
+                for (int t = 0; t < tiers; t++)
                 {
                     float w;
-                    if (float.TryParse(parts[t + 1 + tiers], NumberStyles.Float, CultureInfo.InvariantCulture, out w))
+                    if (float.TryParse(parts[t + 1 + width], NumberStyles.Float, CultureInfo.InvariantCulture, out w))
                         rec.TierBestWeight[t] = Math.Max(0f, w);
                 }
                 // Duplicate species lines, including ones differing only in case, keep the last

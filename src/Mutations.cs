@@ -310,9 +310,10 @@ namespace HtfExpanded
                 Item item = c;
                 Mutation mut = MutationOf(item);
                 if (mut == null || mut.HpMulti == 1f) return baseHp;
-                double scaled = (double)baseHp * mut.HpMulti;
-                // With base 100 and Ironscale's 1.4 this gives 140; the cast truncates, so 15
-                // times 1.15 gives 17.
+                // The multiplier goes through decimal, which keeps 1.4 as 1.4 and not the float's
+                // 1.3999999. With base 100 and Ironscale's 1.4 this gives 140; the cast truncates,
+                // so 15 times 1.15 gives 17.
+                double scaled = (double)(baseHp * (decimal)mut.HpMulti);
                 return scaled >= int.MaxValue ? int.MaxValue : (int)scaled;
             }
             catch (Exception e) { Log.Ex("Mutations.ScaleMaxHp", e); return baseHp; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using FishNet.Object;
 using UnityEngine;
@@ -22,10 +23,12 @@ namespace HtfExpanded
         // Invisible marker prefix that identifies this mod's chat payloads.
         private const string Marker = "\u2063HTFX|";
         /// <summary>
-        /// Deposit and withdraw replies resend this page, so each client stays on the page it last
-        /// asked for.
+        /// Deposit and withdraw replies resend the page the acting player last asked for (this
+        /// one, the last page anyone asked for, when that player never asked), so the player who
+        /// acted stays on the page they were looking at.
         /// </summary>
         private static int _lastStoragePage;
+        private static readonly Dictionary<Player, int> _storagePages = new Dictionary<Player, int>();
 
         public static bool IsServer
         {
@@ -83,7 +86,7 @@ namespace HtfExpanded
                 if (code == CodeBuyLuck) { Luck.TryBuy(player); return true; }
                 if (code == CodeBuyAscension) { Ascension.TryBuy(player); return true; }
                 if (code == CodeRequestSync) { BroadcastState(); return true; }
-                if (code == CodeStorageSync) { BroadcastStoragePage(cost); return true; }
+                if (code == CodeStorageSync) { if (player != null) _storagePages[player] = cost; BroadcastStoragePage(cost); return true; }
                 if (code == CodeStorageDeposit || code == CodeStorageWithdraw)
                 {
                     PlayerInventory inv = player != null ? player.Inventory : null;
@@ -95,7 +98,9 @@ namespace HtfExpanded
 
                     // Always re-broadcast whatever the server now knows - including after a
                     // refused request, so a client stuck on a stale view corrects itself.
-                    BroadcastStoragePage(_lastStoragePage);
+                    int page;
+                    if (player == null || !_storagePages.TryGetValue(player, out page)) page = _lastStoragePage;
+                    BroadcastStoragePage(page);
                     return true;
                 }
             }

@@ -117,6 +117,8 @@ namespace HtfExpanded
 
         private void DrawWindow(int id)
         {
+            // The title bar drags the window; _rect keeps where it was left.
+            GUI.DragWindow(new Rect(0f, 0f, 10000f, 20f));
             GUILayout.BeginHorizontal();
             GUILayout.Label("Caught this save", _summaryLabel);
             GUILayout.FlexibleSpace();

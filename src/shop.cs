@@ -154,8 +154,7 @@ namespace HtfExpanded
         private static bool AlreadyPlaced<T>(Island island, out Purchasable found) where T : LuckPurchasable
         {
             // The constraint lets T be LuckPurchasable itself, which also matches
-            // AscensionPurchasable wherever that derives from it; the luck check then counts an
-            // Ascension stand as well.
+            // AscensionPurchasable, as that derives from it; only stands of exactly type T count.
             found = null;
             // Inactive objects are included so a stand built a moment ago, or hidden, still counts
             // and is not built twice.
@@ -164,7 +163,7 @@ namespace HtfExpanded
             float d = Mathf.Max(Island.IslandSize, 50f);
             Vector3 c = island.transform.position;
             for (int i = 0; i < all.Length; i++)
-                if (all[i] != null && (all[i].transform.position - c).sqrMagnitude < d * d)
+                if (all[i] != null && all[i].GetType() == typeof(T) && (all[i].transform.position - c).sqrMagnitude < d * d)
                 {
                     found = all[i];
                     return true;

@@ -179,7 +179,7 @@ namespace HtfExpanded
                 s.Yaw = yaw;
                 s.Note = note ?? "";
                 All.Add(s);
-                Write();
+                if (!Write()) return false;
 
                 Log.Info((moved ? "moved" : "recorded") + " the " + kind + " spot on island " + island
                          + " to " + position.ToString("0.00") + " facing " + yaw.ToString("0") + " degrees");
@@ -197,12 +197,12 @@ namespace HtfExpanded
             if (s == null) return false;
 
             All.Remove(s);
-            Write();
+            if (!Write()) return false;
             Log.Info("forgot the " + kind + " spot on island " + island);
             return true;
         }
 
-        private static void Write()
+        private static bool Write()
         {
             try
             {
@@ -236,8 +236,9 @@ namespace HtfExpanded
                 }
 
                 File.WriteAllText(Path, sb.ToString());
+                return true;
             }
-            catch (Exception e) { Log.Ex("Spots.Write", e); }
+            catch (Exception e) { Log.Ex("Spots.Write", e); return false; }
         }
     }
 }

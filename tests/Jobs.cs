@@ -212,6 +212,14 @@ namespace HtfExpanded.Tests
                 j.Run("key V");
                 Assert.True(Shows("Plump Cod") && Shows("1.50x   $75") && Shows("2 / 30"));
                 Assert.Contains("BuyBait(code=205, cost=1)", j.Run("click Eel"));
+                j.Run("click Trophies");
+                Assert.Contains("BuyBait(code=203, cost=0)", j.Run("click Storage"));   // back on page 1, asked for again
+            }
+            using (Host b = new Host(NewDir(), "no/such"))   // the storage file can't be written under this name
+            {
+                b.Run("key V");
+                b.Run("click Cutlass");
+                Assert.Equal("Cutlass", b.Player.Inventory._items[2].GetName());
             }
         }
 
@@ -228,6 +236,11 @@ namespace HtfExpanded.Tests
                 Assert.Contains("Cod", lines);
                 Assert.Equal("2", lines[lines.IndexOf("Caught this save") + 1]);
                 Assert.True(File.Exists(Luck.ModFolder + "/lifetime.catches.dat"));
+
+                // Written when the tier list was one shorter: read at its own width.
+                File.WriteAllText(Luck.ModFolder + "/Old.catches.dat", "Cod=0|3|2|0|0|0|1.1|1.3|0|0|0\n");
+                h.Run("load Old");
+                Assert.True(Shows("3   best 1.100x") && Shows("2   best 1.300x"));
             }
         }
 
